@@ -1,0 +1,92 @@
+using System;
+using System.Diagnostics;
+using System.Collections.Generic;
+
+namespace Helpers
+{
+    [DebuggerStepThrough]
+    [DebuggerNonUserCode]
+    public static class Exceptions
+    {
+        ///
+        /// Пропускает ошибки, возникающие при перечислении src, не прерывая перечисления
+        ///
+        public static IEnumerable<T> SkipErrors<T>(this IEnumerable<T> src)
+        {
+            return SkipErrors(src, null);
+        }
+
+        public static IEnumerable<T> SkipErrors<T>(this IEnumerable<T> src, Action<Exception> onError)
+        {
+            var E = src.GetEnumerator();
+            T current;
+            // Each yielded item comes from a successful MoveNext; failed steps are retried until
+            // the source ends or succeeds.
+            while (AttemptToYieldNext(E, onError, out current))
+            {
+                yield return current;
+            }
+        }
+        private static bool AttemptToYieldNext<T>(IEnumerator<T> E, Action<Exception> onError, out T current)
+        {
+            // If the enumerator throws on every MoveNext, as iterator methods do after an
+            // exception, this loop never ends.
+            for (; ; )
+            {
+                try
+                {
+                    var result = E.MoveNext();
+                    current = result ? E.Current : default(T);
+                    return result;
+                }
+                catch (Exception ee)
+                {
+                    // Without a handler the exception is swallowed silently.
+                    if (onError != null)
+                        onError(ee);
+                }
+            }
+        }
+
+        ///
+        /// Пропускает любое исключение, возникающее после вызова D
+        ///
+        public static void Ignore(Action D)
+        {
+            Ignore(D, true);
+        }
+
+        public static void Ignore(Action A, bool print_exception)
+        {
+            Ignore(A, print_exception ? IgnoreFlags.DefaultOutput : IgnoreFlags.None);
+        }
+
+        public static void Ignore(Action A, IgnoreFlags flags)
+        {
+            // DynamicInvoke wraps exceptions from A in TargetInvocationException, so the logged
+            // type is that wrapper.
+            try { A.DynamicInvoke(); }
+            catch (Exception E)
+            {
+                // ConsoleErrWriteLine is used as the mask of the output-target bits, so only one
+                // target is chosen per call.
+                switch (flags & IgnoreFlags.ConsoleErrWriteLine)
+                {
+                    case IgnoreFlags.ConsoleWriteLine: Console.WriteLine(fmt(E, flags)); break;
+                    case IgnoreFlags.DebugPrint: System.Diagnostics.Debug.Print(fmt(E, flags)); break;
+                    case IgnoreFlags.ConsoleErrWriteLine: Console.Error.WriteLine(fmt(E, flags)); break;
+                    default: break;
+                    case IgnoreFlags.None: break;
+                }
+            }
+        }
+
+        static string fmt(Exception E, IgnoreFlags flags)
+        {
+            if (flags.HasFlag(IgnoreFlags.Verbose))
+                return E.ToString();
+            else
+                return string.Format("{0}: {1}", E.GetType().Name, E.Message);
+        }
+    }
+}
