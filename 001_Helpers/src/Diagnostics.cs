@@ -23,7 +23,7 @@ namespace Helpers
             }
             finally
             {
-                Debug.Print("Время выполнения: {0}", DateTime.Now - start);
+                System.Diagnostics.Debug.Print("Время выполнения: {0}", DateTime.Now - start);
             }
         }
 
@@ -40,7 +40,7 @@ namespace Helpers
             finally
             {
                 // {1} is the description and {0} is the elapsed time.
-                Debug.Print("Время выполнения операции \"{1}\": {0}", DateTime.Now - start, description);
+                System.Diagnostics.Debug.Print("Время выполнения операции \"{1}\": {0}", DateTime.Now - start, description);
             }
         }
     }

@@ -23,6 +23,7 @@ namespace Helpers
         ConsoleWriteLine = 1,
         DebugPrint = 2,
         ConsoleErrWriteLine = 3,
+        DefaultOutput = DebugPrint,
         Verbose = 65536,
     }
     [Flags]

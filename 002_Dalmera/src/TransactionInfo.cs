@@ -1,3 +1,4 @@
+using System;
 using NLog;
 
 namespace Dalmera.Терминал

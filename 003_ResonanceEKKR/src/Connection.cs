@@ -209,7 +209,7 @@ namespace Resonance.EKKR
                 com1.Open();
                 debug("Порт {0} открыт", Port);
                 br = new BinaryReader(com1.BaseStream);
-                com1.TurboMode();
+                com1.TurboMode(SerialPortMode.Disable_DataReceived_Event);
                 com1.ErrorReceived += (o, e) =>
                 {
                     logger.Error("{0} event: {1}", Port, e.EventType);

@@ -99,7 +99,7 @@ namespace Helpers.DataBindings {
           } catch(Exception ex) {
             // Debug.Print runs only in DEBUG builds; e.Value here is still the input, since F
             // threw before it was replaced.
-            Debug.Print("Ошибка форматирования<{1},{2}>: Форматировалось '{3}', Исключение: {0}", ex, typeof(Tin).Name, typeof(Tout).Name, e.Value);
+            System.Diagnostics.Debug.Print("Ошибка форматирования<{1},{2}>: Форматировалось '{3}', Исключение: {0}", ex, typeof(Tin).Name, typeof(Tout).Name, e.Value);
             e.Value = default(Tout);
           }
         };

@@ -1,0 +1,42 @@
+using System.Collections.Generic;
+
+namespace Resonance.EKKR
+{
+	/// <summary>
+	/// Известные ответы ЭККР: состояния и ошибки
+	/// </summary>
+	internal static class WellKnownResponses
+	{
+		class Response
+		{
+			public bool IsError;
+			public string Description;
+		}
+
+		static readonly Dictionary<string, Response> responses = new Dictionary<string, Response>
+		{
+			{ "WAIT", new Response { Description = "Команда принята, выполняется" } },
+			{ "READY", new Response { Description = "ЭККР готов к приёму команды" } },
+			{ "DONE", new Response { Description = "Команда выполнена успешно" } },
+			{ "SOFTBLOCK", new Response { IsError = true, Description = "Ошибка связи, ЭККР заблокирован" } },
+		};
+
+		public static bool IsError(string text)
+		{
+			Response r;
+			return text != null && responses.TryGetValue(text, out r) && r.IsError;
+		}
+
+		public static bool IsInfo(string text)
+		{
+			Response r;
+			return text != null && responses.TryGetValue(text, out r) && !r.IsError;
+		}
+
+		public static string GetDescription(string text)
+		{
+			Response r;
+			return text != null && responses.TryGetValue(text, out r) ? r.Description : null;
+		}
+	}
+}
