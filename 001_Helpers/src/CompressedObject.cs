@@ -6,6 +6,7 @@ using System.IO.Compression;
 
 using System.ServiceModel;
 using System.Runtime.Serialization;
+using SharpCompress.Compressors.LZMA;
 
 namespace Helpers
 {
@@ -82,9 +83,22 @@ namespace Helpers
             }
         }
 
+        /// <summary>
+        /// The encoder's 5-byte properties are stored ahead of the data and read back first; the
+        /// data ends with an end marker, written when the returned stream is closed.
+        /// </summary>
         private static Stream create_lzma(Stream stream, CompressionMode mode)
         {
-            throw new NotImplementedException();
+            if (mode == CompressionMode.Compress)
+            {
+                var lzma = new LzmaStream(new LzmaEncoderProperties(true), false, stream);
+                stream.Write(lzma.Properties, 0, lzma.Properties.Length);
+                return lzma;
+            }
+            var properties = new byte[5];
+            if (stream.Read(properties, 0, properties.Length) != properties.Length)
+                throw new EndOfStreamException();
+            return new LzmaStream(properties, stream);
         }
 
         private static T deserialize(Stream stm, SerializerType st)
