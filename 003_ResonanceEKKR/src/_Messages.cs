@@ -248,10 +248,8 @@ namespace Resonance.EKKR
 			}
 			else
 			{
-				// This branch has no closing quote after the command name, unlike the branch
-				// above.
 				if (request != null && request.Text != null && request.Text.Length >= 4)
-					return "Ошибка при обработке команды '" + request.Text.Substring(0, 4);
+					return "Ошибка при обработке команды '" + request.Text.Substring(0, 4) + "'";
 				else
 					return "Ошибка при обработке команды";
 			}
