@@ -74,13 +74,13 @@ public class LinqToSqlTests : IDisposable
 	public void Indexes_over_mapped_columns()
 	{
 		db.CreateIndex<Customer>("by_city", c => c.City, c => c.Name);
-		db.CreateUniqueIndex<Order>(o => o.Id, o => o.CustomerId);
+		db.CreateUniqueIndex<Order>(o => o.CustomerId, o => o.Total);
 		var sql = indexes();
 		Assert.Contains("CREATE INDEX [by_city] on [Customers]([City],[customer_name])", sql);
-		Assert.Contains(sql, s => s.StartsWith("CREATE UNIQUE INDEX [idx_") && s.EndsWith("on [Orders]([Id],[customer_id])"));
+		Assert.Contains(sql, s => s.StartsWith("CREATE UNIQUE INDEX [idx_") && s.EndsWith("on [Orders]([customer_id],[Total])"));
 
 		db.ExecuteCommand("INSERT INTO Orders (Id, customer_id, Total) VALUES ({0}, {1}, {2})", 1, 1, 10);
-		Assert.ThrowsAny<Exception>(() => db.ExecuteCommand("INSERT INTO Orders (Id, customer_id, Total) VALUES ({0}, {1}, {2})", 1, 1, 20));
+		Assert.ThrowsAny<Exception>(() => db.ExecuteCommand("INSERT INTO Orders (Id, customer_id, Total) VALUES ({0}, {1}, {2})", 2, 1, 10));
 	}
 
 	[Fact]
