@@ -21,22 +21,28 @@ namespace Resonance.EKKR
 			{ "SOFTBLOCK", new Response { IsError = true, Description = "Ошибка связи, ЭККР заблокирован" } },
 		};
 
-		public static bool IsError(string text)
+		static Response find(string text)
 		{
 			Response r;
-			return text != null && responses.TryGetValue(text, out r) && r.IsError;
+			return text != null && responses.TryGetValue(text, out r) ? r : null;
+		}
+
+		public static bool IsError(string text)
+		{
+			var r = find(text);
+			return r != null && r.IsError;
 		}
 
 		public static bool IsInfo(string text)
 		{
-			Response r;
-			return text != null && responses.TryGetValue(text, out r) && !r.IsError;
+			var r = find(text);
+			return r != null && !r.IsError;
 		}
 
 		public static string GetDescription(string text)
 		{
-			Response r;
-			return text != null && responses.TryGetValue(text, out r) ? r.Description : null;
+			var r = find(text);
+			return r == null ? null : r.Description;
 		}
 	}
 }
