@@ -86,6 +86,19 @@ public class EkkrConnectionTests
 	}
 
 	[Fact]
+	public void CRC_switched_off_and_on_while_open()
+	{
+		var c = register.Connect(true);
+		c.Command("SUMM{0}", 7);
+		c.CRC = false;
+		Assert.False(c.CRC);
+		Assert.Equal("7", c.GetValue("SUMM"));
+		c.CRC = true;
+		Assert.Equal("7", c.GetValue("SUMM"));
+		c.Close();
+	}
+
+	[Fact]
 	public void Commands_values_refusals_events_log_and_stats()
 	{
 		var c = register.Connect(true);

@@ -333,6 +333,7 @@ namespace Resonance.EKKR
             debug("SetCRC({0})", b);
             var msg = new RequestMessage { Text = b ? "CSIN1" : "CSIN0" };
             _command(msg, false, ekkr_response_timeout);
+            crc = b;
             nop();
         }
         void wait_for_handshake()
