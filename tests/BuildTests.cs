@@ -26,7 +26,7 @@ public class BuildTests
 		try
 		{
 			var outText = capture(() => Console.Out, Console.SetOut, () => Exceptions.Ignore(boom, IgnoreFlags.ConsoleWriteLine));
-			Assert.Equal("TargetInvocationException: Exception has been thrown by the target of an invocation.", outText.Trim());
+			Assert.Equal("InvalidOperationException: boom", outText.Trim());
 
 			var errText = capture(() => Console.Error, Console.SetError, () => Exceptions.Ignore(boom, IgnoreFlags.ConsoleErrWriteLine | IgnoreFlags.Verbose));
 			Assert.Contains("InvalidOperationException: boom", errText);
@@ -38,7 +38,7 @@ public class BuildTests
 			tl.Flush();
 			// Debug.Print is compiled only into DEBUG builds of Helpers.
 #if DEBUG
-			Assert.Contains("TargetInvocationException", listener.ToString());
+			Assert.Contains("InvalidOperationException: boom", listener.ToString());
 #endif
 		}
 		finally { Trace.Listeners.Remove(tl); }

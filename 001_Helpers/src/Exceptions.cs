@@ -63,9 +63,7 @@ namespace Helpers
 
         public static void Ignore(Action A, IgnoreFlags flags)
         {
-            // DynamicInvoke wraps exceptions from A in TargetInvocationException, so the logged
-            // type is that wrapper.
-            try { A.DynamicInvoke(); }
+            try { A(); }
             catch (Exception E)
             {
                 // ConsoleErrWriteLine is used as the mask of the output-target bits, so only one
