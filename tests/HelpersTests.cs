@@ -64,7 +64,7 @@ public class ByteAndTextTests
 
 		Assert.Equal("abc", "abcdef".ForceLength(3));
 		Assert.Equal("ab..", "ab".ForceLength(4, '.'));
-		Assert.Equal("   ", ((string)null).ForceLength(3, '.'));
+		Assert.Equal("000", ((string)null).ForceLength(3, '0'));
 
 		Assert.Equal(new[] { "ab", "cde", "f" }, "abcdef".SplitTo(2, 3));
 		Assert.Equal(new[] { "ab", "" }, "ab".SplitTo(2));

@@ -435,9 +435,6 @@ namespace Helpers
         #region public static string ForceLength(this string s, int L, char padding_char)
         public static string ForceLength(this string s, int L, char padding_char)
         {
-            // A null string becomes L spaces regardless of padding_char.
-            if (s == null)
-                return new string(' ', L);
             string ss = s == null ? string.Empty : s;
             // Longer strings are cut to exactly L characters; for example ForceLength("abcdef", 3)
             // gives "abc".
