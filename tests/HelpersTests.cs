@@ -290,6 +290,13 @@ public class EventsErrorsAndTracingTests
 		var errors = new List<Exception>();
 		Assert.Equal(new[] { 1, 3 }, new Flaky().SkipErrors(errors.Add));
 		Assert.Equal("second", Assert.Single(errors).Message);
+
+		var list = new List<int> { 1, 2, 3 };
+		errors.Clear();
+		var run = System.Threading.Tasks.Task.Run(() => { var got = new List<int>(); foreach (var x in list.SkipErrors(errors.Add)) { got.Add(x); list.Add(x); } return got; });
+		Assert.True(run.Wait(TimeSpan.FromSeconds(5)), "SkipErrors hangs on a list modified while enumerated");
+		Assert.Equal(new[] { 1 }, run.Result);
+		Assert.IsType<InvalidOperationException>(Assert.Single(errors));
 	}
 
 	[Fact]

@@ -18,19 +18,21 @@ namespace Helpers
 
         public static IEnumerable<T> SkipErrors<T>(this IEnumerable<T> src, Action<Exception> onError)
         {
-            var E = src.GetEnumerator();
-            T current;
-            // Each yielded item comes from a successful MoveNext; failed steps are retried until
-            // the source ends or succeeds.
-            while (AttemptToYieldNext(E, onError, out current))
+            using (var E = src.GetEnumerator())
             {
-                yield return current;
+                T current;
+                // Each yielded item comes from a successful MoveNext; failed steps are retried until
+                // the source ends or succeeds.
+                while (AttemptToYieldNext(E, onError, out current))
+                {
+                    yield return current;
+                }
             }
         }
         private static bool AttemptToYieldNext<T>(IEnumerator<T> E, Action<Exception> onError, out T current)
         {
-            // If the enumerator throws on every MoveNext, as iterator methods do after an
-            // exception, this loop never ends.
+            // An InvalidOperationException means the enumerator itself can't go on (its collection
+            // was modified, or it was disposed), so that error ends the sequence instead of a retry.
             for (; ; )
             {
                 try
@@ -44,6 +46,11 @@ namespace Helpers
                     // Without a handler the exception is swallowed silently.
                     if (onError != null)
                         onError(ee);
+                    if (ee is InvalidOperationException)
+                    {
+                        current = default(T);
+                        return false;
+                    }
                 }
             }
         }
