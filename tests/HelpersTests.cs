@@ -218,6 +218,7 @@ public class LazyAndCachedValueTests
 		holder.Value = 2;
 		holder.Value = 2;
 		Assert.Equal(new[] { "Value=2", "Value=2" }, changes);
+		Assert.Single(new HashSet<ValueHolder<string>> { new ValueHolder<string>() });
 	}
 
 	[Fact]

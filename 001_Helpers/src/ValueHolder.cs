@@ -47,7 +47,7 @@ namespace Helpers
 
         public override int GetHashCode()
         {
-            return _value.GetHashCode();
+            return _value?.GetHashCode() ?? 0;
         }
     }
 }
