@@ -340,6 +340,14 @@ public class ReflectionAndNotifyTests
 		public event PropertyChangedEventHandler PropertyChanged { add { } remove { } }
 	}
 
+	class Generic<T> : INotifyPropertyChanged
+	{
+		public int A { get; set; }
+		[NotifyOnPropertyChanged("A")]
+		public int B { get { return A; } }
+		public event PropertyChangedEventHandler PropertyChanged;
+	}
+
 	[Fact]
 	public void Attributes_and_member_names()
 	{
@@ -376,5 +384,23 @@ public class ReflectionAndNotifyTests
 		Assert.Equal(new[] { "Other", "All" }, seen);
 
 		Assert.Throws<ApplicationException>(() => new CustomEvent().NotifyChanged("X"));
+	}
+
+	[Fact]
+	public void NotifyChanged_with_dependencies_from_several_threads_on_new_types()
+	{
+		var objects = typeof(string).Assembly.GetExportedTypes().Where(t => t.IsClass && !t.ContainsGenericParameters).Take(200)
+			.Select(t => (INotifyPropertyChanged)Activator.CreateInstance(typeof(Generic<>).MakeGenericType(t))).ToList();
+		objects.ForEach(o => o.PropertyChanged += delegate { });
+		var errors = new System.Collections.Concurrent.ConcurrentQueue<Exception>();
+		var threads = Enumerable.Range(0, 4).Select(_ => new Thread(() =>
+		{
+			foreach (var o in objects)
+				try { o.NotifyChanged("A", true); }
+				catch (Exception e) { errors.Enqueue(e); }
+		}) { IsBackground = true }).ToList();
+		threads.ForEach(t => t.Start());
+		Assert.True(threads.All(t => t.Join(TimeSpan.FromSeconds(10))));
+		Assert.Empty(errors);
 	}
 }

@@ -19,7 +19,7 @@ namespace Helpers
 		/// Per-type map from property name to its dependency data. Get fills it the first time each
 		/// type is seen.
 		/// </summary>
-		private static readonly Dictionary<Type, Dictionary<string, DepData>> cache = new Dictionary<Type, Dictionary<string, DepData>>();
+		private static readonly ConcurrentDictionary<Type, Dictionary<string, DepData>> cache = new ConcurrentDictionary<Type, Dictionary<string, DepData>>();
 		
 		private static Dictionary<string, DepData> Get(Type type)
 		{
@@ -33,7 +33,7 @@ namespace Helpers
 			var rv = (from p in props
 					select new DepData(p)).ToDictionary(k => k.Name);
 			
-			cache.Add(type, rv);
+			cache[type] = rv;
 			
 			return rv;
 		}
