@@ -63,8 +63,9 @@ namespace Helpers
                                                select "[" + quote_name(table.getColumnName(c)) + "]";
 
             // {3} is the modifier, and null formats as empty. Example: CREATE UNIQUE INDEX
-            // [idx_...] on [Orders]([Id],[Date]). Columns keep the order they were passed in.
-            string sql = string.Format("CREATE {3} INDEX [{0}] on [{1}]({2})", quote_name(index_name), quote_name(table_name), String.Join(",", column_names.ToArray()), index_modifier);
+            // [idx_...] on [dbo].[Orders]([Id],[Date]); each part of a schema-qualified table
+            // name is bracketed alone. Columns keep the order they were passed in.
+            string sql = string.Format("CREATE {3} INDEX [{0}] on [{1}]({2})", quote_name(index_name), String.Join("].[", table_name.Split('.').Select(quote_name).ToArray()), String.Join(",", column_names.ToArray()), index_modifier);
             
             return ctx.ExecuteCommand(sql);
         }
