@@ -225,7 +225,7 @@ namespace Helpers
 
         public override string ToString()
         {
-            return Value.ToString();
+            return Value?.ToString();
         }
 
         /// <summary>
@@ -322,28 +322,30 @@ namespace Helpers
         Stream stream;
 
         /// <summary>
-        /// Lazy, single pass. It consumes the shared stream from its current position, so only the
-        /// first enumeration sees the items.
+        /// Lazy, single pass. It consumes the shared stream from its current position and closes it
+        /// when the enumeration ends, so only the first enumeration sees the items.
         /// </summary>
         public System.Collections.Generic.IEnumerable<T> Items
         {
             get
             {
                 var ms = stream;
-                var ds = new DeflateStream(ms, CompressionMode.Decompress);
-                var xdr = XmlDictionaryReader.CreateBinaryReader(ds, Consts.quotas);
-                xdr.ReadStartElement("data");
-
-                // The header value Count decides how many items are read. It must match what was
-                // written.
-                for (int i = 0; i < Count; i++)
+                using (var ds = new DeflateStream(ms, CompressionMode.Decompress))
+                using (var xdr = XmlDictionaryReader.CreateBinaryReader(ds, Consts.quotas))
                 {
-                    object item = dcs.ReadObject(xdr);
+                    xdr.ReadStartElement("data");
 
-                    yield return (T)item;
-                }
+                    // The header value Count decides how many items are read. It must match what was
+                    // written.
+                    for (int i = 0; i < Count; i++)
+                    {
+                        object item = dcs.ReadObject(xdr);
+
+                        yield return (T)item;
+                    }
                 
-                xdr.ReadEndElement();
+                    xdr.ReadEndElement();
+                }
             }
         }
 

@@ -21,8 +21,8 @@ namespace Helpers
                 if (begin_get_value_now.IsFlagSet(LazyValueOptions.LowPriority))
                     System.Threading.ThreadPool.QueueUserWorkItem(_ =>
                     {
-                        // Thread pool threads are reused, so the lowered priority remains on that
-                        // thread after this work item.
+                        // Thread pool threads are reused, so the priority goes back to normal
+                        // after this work item.
                         System.Threading.Thread.CurrentThread.Priority = ThreadPriority.BelowNormal;
                         try
                         {
@@ -30,6 +30,10 @@ namespace Helpers
                         }
                         catch
                         {
+                        }
+                        finally
+                        {
+                            System.Threading.Thread.CurrentThread.Priority = ThreadPriority.Normal;
                         }
                     });
                 else

@@ -154,27 +154,28 @@ namespace Helpers
             IEnumerable<T2> s2,
             Func<T1, T2, T3> resultSelector)
         {
-            // Enumerators are not disposed, even when the caller stops early.
-            var e1 = s1.GetEnumerator();
-            var e2 = s2.GetEnumerator();
-            bool b1, b2;
-            while (true)
+            using (var e1 = s1.GetEnumerator())
+            using (var e2 = s2.GetEnumerator())
             {
-                b1 = e1.MoveNext();
-                b2 = e2.MoveNext();
-                // Both enumerators are advanced before testing, so on unequal lengths one extra
-                // element of the longer sequence has already been consumed when the loop stops.
-                if (!(b1 && b2))
-                    break;
-                var v1 = e1.Current;
-                var v2 = e2.Current;
+                bool b1, b2;
+                while (true)
+                {
+                    b1 = e1.MoveNext();
+                    b2 = e2.MoveNext();
+                    // Both enumerators are advanced before testing, so on unequal lengths one extra
+                    // element of the longer sequence has already been consumed when the loop stops.
+                    if (!(b1 && b2))
+                        break;
+                    var v1 = e1.Current;
+                    var v2 = e2.Current;
 
-                yield return resultSelector(v1, v2);
+                    yield return resultSelector(v1, v2);
+                }
+                // Pairs already yielded stay delivered; the length mismatch is only reported after the
+                // shorter sequence ends.
+                if (b1 || b2)
+                    throw new InvalidOperationException("CombineWithSequence: Входящие потоки были разной длины");
             }
-            // Pairs already yielded stay delivered; the length mismatch is only reported after the
-            // shorter sequence ends.
-            if (b1 || b2)
-                throw new InvalidOperationException("CombineWithSequence: Входящие потоки были разной длины");
             yield break;
         }
 

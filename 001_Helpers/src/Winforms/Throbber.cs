@@ -22,11 +22,15 @@ namespace Helpers.Winforms {
                 // less its padding. After 46 steps it stops at about 7.9.
                 float font=20;
                 for(; font > 8; font *= 0.98f) {
-                    var sz = TextRenderer.MeasureText(value, new Font(this.Font.FontFamily, font));
-                    if(sz.Width < throbber1.Width - throbber1.Padding.Horizontal) break;
+                    using(var f = new Font(this.Font.FontFamily, font)) {
+                        var sz = TextRenderer.MeasureText(value, f);
+                        if(sz.Width < throbber1.Width - throbber1.Padding.Horizontal) break;
+                    }
                 }
 
+                var old = throbber1.Font;
                 throbber1.Font = new Font(this.Font.FontFamily, font);
+                old.Dispose();
                 throbber1.Text = value;
             }
         }
