@@ -82,19 +82,19 @@ namespace Helpers
         }
         private static IEnumerable<string> tostr(IEnumerable<int> list)
         {
-            var E = list.GetEnumerator();
-            if (E.MoveNext())
-                for (; ; )
-                {
-                    // The enumerator is already positioned on the first element of each run;
-                    // next_sequence leaves it on the first element of the following run.
-                    var s = next_sequence(E);
-                    yield return s.ToString();
-                    // eof means the source ran out inside the run just yielded, so no further run
-                    // starts at E.Current.
-                    if (s.eof)
-                        break;
-                }
+            using (var E = list.GetEnumerator())
+                if (E.MoveNext())
+                    for (; ; )
+                    {
+                        // The enumerator is already positioned on the first element of each run;
+                        // next_sequence leaves it on the first element of the following run.
+                        var s = next_sequence(E);
+                        yield return s.ToString();
+                        // eof means the source ran out inside the run just yielded, so no further run
+                        // starts at E.Current.
+                        if (s.eof)
+                            break;
+                    }
         }
 
         /// <summary>
