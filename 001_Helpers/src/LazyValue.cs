@@ -2,6 +2,10 @@ using System;
 
 namespace Helpers
 {
+    interface IAborting
+    {
+        bool aborting { get; }
+    }
     [System.Diagnostics.DebuggerStepThrough]
     public static class LazyValue
     {

@@ -2,10 +2,6 @@ using System;
 
 namespace Helpers
 {
-    interface IAborting
-    {
-        bool aborting { get; }
-    }
     [System.Diagnostics.DebuggerDisplay("{Text}")]
 
 	public class Compact
