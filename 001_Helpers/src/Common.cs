@@ -194,7 +194,7 @@ namespace Helpers
         const int receivedEvents = 3;
         const int pinChangedEvents = 376;
 
-        const SerialPinChange enable_all_PinChangedEvents = (SerialPinChange)376;
+        const SerialPinChange enable_all_PinChangedEvents = (SerialPinChange)pinChangedEvents;
         [DllImport("kernel32.dll", SetLastError = true, CharSet = CharSet.Auto)]
         private static extern bool SetCommMask(SafeFileHandle hFile, int dwEvtMask);
         /// <summary>

@@ -422,9 +422,9 @@ namespace Resonance.EKKR
         }
         void wait_start_byte()
         {
-            // Skips any bytes before the 0xFD start marker; each read still obeys the port read
+            // Skips any bytes before the start marker; each read still obeys the port read
             // timeout.
-            for (var b = read_byte(); b != 0xFD; b = read_byte())
+            for (var b = read_byte(); b != Message.StartByte; b = read_byte())
             {
                 logger.Trace("Неожиданный байт: {0:X2}", b);
             }
@@ -436,7 +436,7 @@ namespace Resonance.EKKR
                 try
                 {
                     wait_start_byte();
-                    read_buffer[0] = 0xFD;
+                    read_buffer[0] = Message.StartByte;
                     int wp = 1;
                     byte b;
 
@@ -444,10 +444,10 @@ namespace Resonance.EKKR
                     {
                         b = read_byte();
                         read_buffer[wp++] = b;
-                        // Stops a frame with no 0xFE end marker from running past the buffer.
+                        // Stops a frame with no end marker from running past the buffer.
                         if (wp > 255) // ограничим если что-то не так
                             throw new EkkrConnectionException("Получен некорректный пакет");
-                    } while (b != 0xFE);
+                    } while (b != Message.StopByte);
                     if (crcmode) // читаем CRC
                     {
                         var crc1 = read_byte();

@@ -491,10 +491,10 @@ namespace Resonance.EKKR
 				throw new EkkrConnectionException("Значение Text должно быть от 4 до 252 символов");
 
 			var textBin = Connection.Encoding.GetBytes(text);
-			// Bytes 254 and 255 are replaced because 254 is StopByte; a text byte equal to it
-			// could be taken for the end of the packet.
+			// Bytes from StopByte up are replaced; a text byte equal to it could be taken for the
+			// end of the packet.
 			for (int i = 0; i < textBin.Length; i++)
-				if (textBin[i] >= 254)
+				if (textBin[i] >= StopByte)
 					textBin[i] = 0x20; //	служебные байты заменяются пробелом
 
 			// Layout is start byte, text, length byte, stop byte, then two CRC bytes only when crc
