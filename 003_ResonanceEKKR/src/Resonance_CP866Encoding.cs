@@ -21,19 +21,19 @@ namespace Resonance.EKKR
         {
             // Searches the whole array, not only the given range, but the replacement loop below
             // touches only the range.
-            bool IgoriOrUkrainianYi = (System.Array.IndexOf<char>(chars, 'І') >= 0) || (System.Array.IndexOf<char>(chars, 'і') >= 0);
+            bool hasUkrainianI = (System.Array.IndexOf<char>(chars, 'І') >= 0) || (System.Array.IndexOf<char>(chars, 'і') >= 0);
             var result = cp866.GetBytes(chars, charIndex, charCount, bytes, byteIndex);
-            if (!IgoriOrUkrainianYi)
+            if (!hasUkrainianI)
                 return result;
             for (int i = 0; i < charCount; ++i)
             {
                 switch (chars[charIndex + i])
                 {
                     case 'І':
-                        bytes[byteIndex + i] = 0x49; // Igori -> I
+                        bytes[byteIndex + i] = 0x49; // Ukrainian І -> I
                         break;
                     case 'і':
-                        bytes[byteIndex + i] = 0x69; // ukrainian_yi -> i
+                        bytes[byteIndex + i] = 0x69; // Ukrainian і -> i
                         break;
                 }
             }

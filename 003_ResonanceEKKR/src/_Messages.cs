@@ -381,8 +381,8 @@ namespace Resonance.EKKR
 		{
 			get
 			{
-				var errors = from msg in messages where WellKnownResponses.IsInfo(msg.Text) select msg;
-				return errors.ToList();
+				var info = from msg in messages where WellKnownResponses.IsInfo(msg.Text) select msg;
+				return info.ToList();
 			}
 		}
 
