@@ -225,9 +225,7 @@ namespace Helpers {
     /// </summary>
     public void Do<T>(string Name, Func<T> W, Action<T> Post) {
       T tmp = default(T);
-      var wp0 = new Action(() => tmp = W());
-      var wp1 = new Action(() => Post(tmp));
-      Do(Name, wp0, wp1);
+      Do(Name, () => tmp = W(), () => Post(tmp));
     }
 
 

@@ -38,9 +38,7 @@ namespace Helpers
 				// Close flushes the writer into ms. Without it ToArray can return incomplete data.
 				bwr.Close();
 
-				byte[] rv = ms.ToArray();
-
-				return rv;
+				return ms.ToArray();
 			}
 		}
 
@@ -54,9 +52,7 @@ namespace Helpers
 
                 bwr.Close();
 
-                byte[] rv = ms.ToArray();
-
-                return rv;
+                return ms.ToArray();
             }
         }
 
@@ -68,9 +64,7 @@ namespace Helpers
         {
             XmlDictionaryReader  rdr = XmlDictionaryReader.CreateBinaryReader(stm, Consts.quotas);
 
-            T rv = (T)dcs<T>().ReadObject(rdr);
-
-            return rv;
+            return (T)dcs<T>().ReadObject(rdr);
         }
 
         public static T Unserialize<T>(byte[] data)

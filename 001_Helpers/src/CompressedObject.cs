@@ -112,9 +112,7 @@ namespace Helpers
                     {
                         var bin_stm = XmlDictionaryReader.CreateBinaryReader(stm, Consts.quotas);
 
-                        T value = (T)dcs.Value.ReadObject(bin_stm);
-
-                        return value;
+                        return (T)dcs.Value.ReadObject(bin_stm);
                     }
                 default:
                     throw new NotSupportedException();
@@ -168,9 +166,7 @@ namespace Helpers
                 {
                     var compressed = CreateCompressionStream(mem, CompressionType, CompressionMode.Decompress);
 
-                    var data = deserialize(compressed, SerializerType);
-
-                    return data;
+                    return deserialize(compressed, SerializerType);
                 }
                 finally
                 {
@@ -329,8 +325,7 @@ namespace Helpers
         {
             get
             {
-                var ms = stream;
-                using (var ds = new DeflateStream(ms, CompressionMode.Decompress))
+                using (var ds = new DeflateStream(stream, CompressionMode.Decompress))
                 using (var xdr = XmlDictionaryReader.CreateBinaryReader(ds, Consts.quotas))
                 {
                     xdr.ReadStartElement("data");
@@ -339,9 +334,7 @@ namespace Helpers
                     // written.
                     for (int i = 0; i < Count; i++)
                     {
-                        object item = dcs.ReadObject(xdr);
-
-                        yield return (T)item;
+                        yield return (T)dcs.ReadObject(xdr);
                     }
                 
                     xdr.ReadEndElement();

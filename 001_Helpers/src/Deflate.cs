@@ -48,9 +48,7 @@ namespace Helpers
 
             XmlDictionaryReader rdr = XmlDictionaryReader.CreateBinaryReader(stm, Consts.quotas);
 
-            T rv = (T)dcs<T>().ReadObject(rdr);
-
-            return rv;            
+            return (T)dcs<T>().ReadObject(rdr);
         }
 
         public static T Unserialize<T>(byte[] data)

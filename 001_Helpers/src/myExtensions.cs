@@ -209,9 +209,9 @@ namespace Helpers
         /// Arguments are boxed into an object array and marshalled through
         /// ISynchronizeInvoke.Invoke, which blocks until the target thread runs the delegate.
         /// </summary>
-        public static void InvokeAction<T>(this ISynchronizeInvoke C, Action<T> A, T p1) { _invokeAction(C, (Delegate)A, p1); }
-        public static void InvokeAction<T1, T2>(this ISynchronizeInvoke C, Action<T1, T2> A, T1 p1, T2 p2) { _invokeAction(C, (Delegate)A, p1, p2); }
-        public static void InvokeAction<T1, T2, T3>(this ISynchronizeInvoke C, Action<T1, T2, T3> A, T1 p1, T2 p2, T3 p3) { _invokeAction(C, (Delegate)A, p1, p2, p3); }
+        public static void InvokeAction<T>(this ISynchronizeInvoke C, Action<T> A, T p1) { _invokeAction(C, A, p1); }
+        public static void InvokeAction<T1, T2>(this ISynchronizeInvoke C, Action<T1, T2> A, T1 p1, T2 p2) { _invokeAction(C, A, p1, p2); }
+        public static void InvokeAction<T1, T2, T3>(this ISynchronizeInvoke C, Action<T1, T2, T3> A, T1 p1, T2 p2, T3 p3) { _invokeAction(C, A, p1, p2, p3); }
 
         private static void _invokeAction(ISynchronizeInvoke C, Delegate d, params object[] parameters)
         {
@@ -229,9 +229,9 @@ namespace Helpers
         /// Returns without waiting; the caller uses the IAsyncResult with EndInvoke to observe
         /// completion or exceptions.
         /// </summary>
-        public static IAsyncResult BeginInvokeAction<T1>(this ISynchronizeInvoke C, Action<T1> A, T1 p1) { return _beginInvokeAction(C, (Delegate)A, p1); }
-        public static IAsyncResult BeginInvokeAction<T1,T2>(this ISynchronizeInvoke C, Action<T1,T2> A, T1 p1, T2 p2) { return _beginInvokeAction(C, (Delegate)A, p1, p2); }
-        public static IAsyncResult BeginInvokeAction<T1, T2, T3>(this ISynchronizeInvoke C, Action<T1, T2, T3> A, T1 p1, T2 p2, T3 p3) { return _beginInvokeAction(C, (Delegate)A, p1, p2, p3); }
+        public static IAsyncResult BeginInvokeAction<T1>(this ISynchronizeInvoke C, Action<T1> A, T1 p1) { return _beginInvokeAction(C, A, p1); }
+        public static IAsyncResult BeginInvokeAction<T1,T2>(this ISynchronizeInvoke C, Action<T1,T2> A, T1 p1, T2 p2) { return _beginInvokeAction(C, A, p1, p2); }
+        public static IAsyncResult BeginInvokeAction<T1, T2, T3>(this ISynchronizeInvoke C, Action<T1, T2, T3> A, T1 p1, T2 p2, T3 p3) { return _beginInvokeAction(C, A, p1, p2, p3); }
         
         private static IAsyncResult _beginInvokeAction(ISynchronizeInvoke C, Delegate d, params object[] parameters)
         {
@@ -493,13 +493,8 @@ namespace Helpers
             int x = k1.CompareTo(K);
             int y = k2.CompareTo(K);
 
-            bool k1_le_k = x <= 0;
-            bool k_le_k2 = y >= 0;
-
             // Inclusive on both ends; if k1 > k2 the result is always false.
-            if (!k1_le_k)
-                return k1_le_k;
-            return k_le_k2;
+            return x <= 0 && y >= 0;
         }
         #endregion
 

@@ -45,8 +45,7 @@ namespace Helpers.DataBindings {
             var DataPropertyName = getName(dataPropertySelector);
             // Formatting is always enabled; writes to data follow the collection's
             // DefaultDataSourceUpdateMode.
-            var Binding = Ctl.DataBindings.Add(ControlPropertyName, data, DataPropertyName, formattingEnabled: true, updateMode: Ctl.DataBindings.DefaultDataSourceUpdateMode);
-            return Binding;
+            return Ctl.DataBindings.Add(ControlPropertyName, data, DataPropertyName, formattingEnabled: true, updateMode: Ctl.DataBindings.DefaultDataSourceUpdateMode);
         }
 
         /// <summary>
@@ -60,9 +59,7 @@ namespace Helpers.DataBindings {
             ) where TControl : IBindableComponent
         {
             var ControlPropertyName = getName(controlPropertySelector);
-            var DataPropertyName = dataProperty;
-            var Binding = Ctl.DataBindings.Add(ControlPropertyName, data, DataPropertyName, formattingEnabled: true, updateMode: Ctl.DataBindings.DefaultDataSourceUpdateMode);
-            return Binding;
+            return Ctl.DataBindings.Add(ControlPropertyName, data, dataProperty, formattingEnabled: true, updateMode: Ctl.DataBindings.DefaultDataSourceUpdateMode);
         }
 
         /// <summary>
