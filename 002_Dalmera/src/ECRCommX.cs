@@ -336,11 +336,10 @@ namespace Dalmera.Терминал
 		{
 			logger.Debug("Void({0})", invoice_number);
 			// Void cancels an unconfirmed purchase, so it is not confirmed itself.
-			bool confirm = false;
 			return FT(() =>
 			{
 				t.Void(invoice_number, Merchant_id);
-			}, confirm);
+			}, confirm: false);
 		}
 
 		private class comobj : IDisposable

@@ -450,15 +450,12 @@ namespace Resonance.EKKR
                     } while (b != Message.StopByte);
                     if (crcmode) // читаем CRC
                     {
-                        var crc1 = read_byte();
-                        var crc2 = read_byte();
-                        read_buffer[wp++] = crc1;
-                        read_buffer[wp++] = crc2;
+                        read_buffer[wp++] = read_byte();
+                        read_buffer[wp++] = read_byte();
                     }
                     // The segment points into the shared buffer, so it is valid only until the
                     // next frame is read.
-                    var rr = new ArraySegment<byte>(read_buffer, 0, wp);
-                    return rr;
+                    return new ArraySegment<byte>(read_buffer, 0, wp);
                 }
                 catch (InvalidOperationException)
                 {
@@ -508,9 +505,7 @@ namespace Resonance.EKKR
         }
         ResponseMessage receive_message(bool crcmode)
         {
-            var pkt = receive_packet(crcmode);
-            var m = new ResponseMessage(pkt, crcmode);
-            return m;
+            return new ResponseMessage(receive_packet(crcmode), crcmode);
         }
         void OnSendCommand(RequestMessage request)
         {
@@ -630,8 +625,7 @@ namespace Resonance.EKKR
                         };
                     _open();
                 }
-                var r = _command(request, CRC, ekkr_response_timeout);
-                return r;
+                return _command(request, CRC, ekkr_response_timeout);
             }
         }
 

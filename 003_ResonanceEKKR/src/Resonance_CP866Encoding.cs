@@ -41,8 +41,7 @@ namespace Resonance.EKKR
         }
         public override int GetChars(byte[] bytes, int byteIndex, int byteCount, char[] chars, int charIndex)
         {
-            var result = cp866.GetChars(bytes, byteIndex, byteCount, chars, charIndex);
-            return result;
+            return cp866.GetChars(bytes, byteIndex, byteCount, chars, charIndex);
         }
         public override int GetMaxByteCount(int charCount)
         {
