@@ -228,6 +228,26 @@ public class EkkrFrameTests
 	}
 
 	[Fact]
+	public void Well_known_responses_seen_through_ResponseMessage()
+	{
+		var soft = new ResponseMessage("SOFTBLOCK");
+		var done = new ResponseMessage("DONE");
+		var value = new ResponseMessage("SUMM123");
+
+		Assert.True(soft.IsError);
+		Assert.False(done.IsError);
+		Assert.False(value.IsError);
+
+		Assert.StartsWith("SOFTBLOCK (", soft.ToString());
+		Assert.Equal("DONE", done.ToString());
+		Assert.Equal("SUMM123", value.ToString(false, false));
+		Assert.Equal("SOFTBLOCK", soft.ToString(true, false));
+		Assert.Equal("", soft.ToString(false, false));
+		Assert.Equal(soft.ToString(), "SOFTBLOCK (" + soft.ToString(false, true) + ")");
+		Assert.NotEmpty(soft.ToString(false, true));
+	}
+
+	[Fact]
 	public void CP866_sends_ukrainian_I_as_latin()
 	{
 		var enc = new Resonance_CP866Encoding();
