@@ -161,17 +161,11 @@ namespace Helpers
                     return default(T);
                                
                 // читаем
-                var mem = new MemoryStream(SerializedValue);
-                try
+                using (var mem = new MemoryStream(SerializedValue))
                 {
                     var compressed = CreateCompressionStream(mem, CompressionType, CompressionMode.Decompress);
 
                     return deserialize(compressed, SerializerType);
-                }
-                finally
-                {
-                    if (mem != null)
-                        mem.Dispose();
                 }
             }
             set {
@@ -191,19 +185,8 @@ namespace Helpers
         {
             var fn = Guid.NewGuid().ToString() + "." + CompressionType.ToString();
 
-            var fstm = new FileStream(Path.Combine(path, fn), FileMode.Create);
-            
-            try
-            {
+            using (var fstm = new FileStream(Path.Combine(path, fn), FileMode.Create))
                 fstm.Write(SerializedValue, 0, SerializedValue.Length);
-
-                fstm.Close();
-            }
-            finally
-            {
-                if (fstm != null)
-                    fstm.Dispose();
-            }
         }
 
         public static implicit operator T(CompressedObject<T> @this)
